@@ -182,7 +182,7 @@ namespace velnoTro
                             logger.Trace(line2);
                             if (line2.IndexOf("LOG:") == 0)
                             {
-                                string[] logItems = line2.Substring(5).Split(new char[] { ',' }, 3);
+                                string[] logItems = line2.Substring(4).Split(new char[] { ',' }, 3);
                                 if (logItems.Length == 3)
                                 {
                                     OnReceived(new AsyncManagementSocketReceivedEventArgs(line2, int.Parse(logItems[0]), logItems[1], logItems[2]));
