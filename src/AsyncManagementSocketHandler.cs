@@ -67,6 +67,10 @@ namespace velnoTro
             }
             catch
             {
+                if (sock != null)
+                {
+                    sock.Close();
+                }
                 result = false;
             }
             sock = null;
@@ -84,6 +88,7 @@ namespace velnoTro
             catch (Exception e)
             {
                 logger.ErrorException("Can not connect to the server.",e);
+                this.sock.Close();
 
                 return false;
             }
@@ -92,7 +97,7 @@ namespace velnoTro
 
         public void Close()
         {
-            if (sock != null && sock.Connected)
+            if (sock != null)
             {
                 sock.Close();
             }
@@ -171,14 +176,16 @@ namespace velnoTro
             {
                 if (state.socket.Available == 0)
                 {
-                    string lines = System.Text.Encoding.Default.GetString(state.memory.ToArray());
+                    byte[] data = state.memory.ToArray();
+                    int end = Array.LastIndexOf(data, (byte)'\n') + 1;
+                    string lines = System.Text.Encoding.Default.GetString(data, 0, end);
 
                     foreach (string line in lines.Split(new char[] { '\n' }))
                     {
                         if (line != string.Empty)
                         {
                             string line2 = line.Replace("\n", string.Empty).Trim();
-                            line2 = line2.Replace(">", string.Empty);
+                            line2 = line2.TrimStart('>');
                             logger.Trace(line2);
                             if (line2.IndexOf("LOG:") == 0)
                             {
@@ -202,6 +209,7 @@ namespace velnoTro
 
                     state.memory.Close();
                     state.memory = new MemoryStream();
+                    state.memory.Write(data, end, data.Length - end);
                 }
             }
             catch (ObjectDisposedException)

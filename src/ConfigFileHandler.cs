@@ -74,12 +74,14 @@ namespace velnoTro
                 catch
                 {
                     logger.Warn("Can not open config file. return empty config file class.");
+                    File.Delete(tempConfigFile);
                     return new ConfigFile();
                 }
             }
             else
             {
                 logger.Warn("Connector has no config file. return empty config file class.");
+                File.Delete(tempConfigFile);
                 return new ConfigFile();
             }
 

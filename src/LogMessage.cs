@@ -8,7 +8,7 @@ namespace velnoTro
         public static Queue<LogEntry> Logs = new Queue<LogEntry>(30);
         public static void StoreLog(string longDate, string level, string logger, string message, string exception)
         {
-            if (Logs.Count > 30)
+            if (Logs.Count >= 30)
             {
                 Logs.Dequeue();
             }

@@ -90,7 +90,12 @@ namespace velnoTro.Tests
             using (Socket peer = listener.AcceptSocket())
             {
                 handler.StartReceive();
-                peer.Send(Encoding.ASCII.GetBytes(">LOG:1797217757,W,Could not determine IPv4/IPv6 protocol. Using AF_INET\r\n"));
+                peer.Send(Encoding.ASCII.GetBytes("SUCCESS: real-time log notification set to ON\r\n"));
+                Take<AsyncManagementSocketHandler.AsyncManagementSocketReceivedEventArgs>(events);
+                // The next line comes in two segments with a gap between them.
+                peer.Send(Encoding.ASCII.GetBytes(">LOG:1797217757,W,Could not "));
+                System.Threading.Thread.Sleep(300);
+                peer.Send(Encoding.ASCII.GetBytes("determine IPv4/IPv6 protocol. Using AF_INET\r\n"));
                 received = Take<AsyncManagementSocketHandler.AsyncManagementSocketReceivedEventArgs>(events);
             }
             handler.Close();
