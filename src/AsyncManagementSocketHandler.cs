@@ -107,13 +107,11 @@ namespace velnoTro
             logger.Info("Socket was closed.");
         }
 
-        private IAsyncResult ar;
-
         public void StartReceive()
         {
             ReceiveState state = new ReceiveState(sock);
 
-            ar = sock.BeginReceive(
+            sock.BeginReceive(
                 state.buffer, 0, state.buffer.Length, 0,
                 new AsyncCallback(ReceiveCallback), state);
 
@@ -122,7 +120,7 @@ namespace velnoTro
 
         public void SendCommand(string command)
         {
-            int sent = sock.Send(System.Text.Encoding.ASCII.GetBytes(command + "\n"));
+            sock.Send(System.Text.Encoding.ASCII.GetBytes(command + "\n"));
             if (command.StartsWith(">"))
             {
                 logger.Info("Send a management command.");
@@ -258,8 +256,7 @@ namespace velnoTro
                 this.message = message;
                 this.unixtime = unixtime;
                 DateTime unixTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                DateTime tempTime = unixTime.AddSeconds(unixtime).ToLocalTime();
-                this.logtime = tempTime;
+                this.logtime = unixTime.AddSeconds(unixtime).ToLocalTime();
             }
             public string Response { get { return response; } }
             public DateTime LogTime { get { return logtime; } }

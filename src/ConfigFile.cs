@@ -21,12 +21,10 @@ namespace velnoTro
 
         public Profile GetProfile(string profileName)
         {
-            Profile p = Profiles.Find(delegate(Profile target)
+            return Profiles.Find(delegate(Profile target)
             {
                 return target.ProfileName == profileName;
             });
-
-            return p;
         }
 
         public string GetAvailableProfileName(string preferredProfileName)
