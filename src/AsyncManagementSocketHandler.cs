@@ -255,8 +255,8 @@ namespace velnoTro
                 this.flag = flag;
                 this.message = message;
                 this.unixtime = unixtime;
-                DateTime unixTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                this.logtime = unixTime.AddSeconds(unixtime).ToLocalTime();
+                DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+                this.logtime = unixEpoch.AddSeconds(unixtime).ToLocalTime();
             }
             public string Response { get { return response; } }
             public DateTime LogTime { get { return logtime; } }

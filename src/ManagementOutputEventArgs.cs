@@ -13,11 +13,11 @@ namespace velnoTro
             this.response = response;
             this.flag = flag;
             this.message = message;
-            DateTime unixTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             DateTime tempTime = DateTime.Now;
             if (unixtime > 0)
             {
-                tempTime = unixTime.AddSeconds(unixtime).ToLocalTime();
+                tempTime = unixEpoch.AddSeconds(unixtime).ToLocalTime();
             }
             this.logtime = tempTime;
         }
